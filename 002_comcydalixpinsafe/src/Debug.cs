@@ -96,6 +96,9 @@ namespace com.cydalix.pinsafe
                 Directory.CreateDirectory(gsLogFileDir);
             }
             verbose = extra;
+            // The timers of an earlier initialisation would go on writing to the old location.
+            timer?.Dispose();
+            rolloverTimer?.Dispose();
             writer = new LogWriter(this, location);
             timer = new Timer(writer.WriteMessages, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
             // Due time zero runs the rollover check at once, so a log left from an earlier day is
