@@ -43,9 +43,10 @@ namespace Security.Tests
 
                 Debug.Initialize(false);
                 Assert.False(Debug.Enabled);
+                File.Delete(verbose);
                 Debug.WriteLine("after disable");
                 Thread.Sleep(1500);
-                Assert.DoesNotContain("after disable", File.ReadAllText(verbose));
+                Assert.False(File.Exists(verbose));
             }
             finally
             {

@@ -33,10 +33,13 @@ namespace com.cydalix.pinsafe
         /// <param name="location">Log file location</param>
         public static void Initialize(bool enable = false, bool verbose = false, string location = "")
         {
-            // Disabling only drops the static reference; timers of an earlier instance are not
-            // stopped here.
+            // Disabling writes what is queued, stops the timers and drops the instance, so no
+            // log file is touched while logging is off.
             if (!enable)
             {
+                instance?.writer.WriteMessages(null);
+                instance?.timer.Dispose();
+                instance?.rolloverTimer.Dispose();
                 instance = null;
                 return;
             }
