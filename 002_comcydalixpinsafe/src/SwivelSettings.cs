@@ -694,6 +694,7 @@ namespace com.cydalix.pinsafe {
 
 									var settings2 = new ServerSettings(this);
 									settings2.LoadSettings(settings, "");
+									this.altServers.Add(settings2);
 									// This exit skips SetDefaults and leaves the partly loaded
 									// server in the list. The parameterless LoadSettings applies
 									// defaults when it gets false.
@@ -703,7 +704,6 @@ namespace com.cydalix.pinsafe {
 									}
 
 									Debug.WriteLine("Loaded default Sentry server: " + settings2.Server);
-									this.altServers.Add(settings2);
 
 									// The same suffix scan as the app-settings load: 2, 3 and so
 									// on until the first server that fails to load.
@@ -1442,7 +1442,7 @@ namespace com.cydalix.pinsafe {
 
 			Array.Sort(dirs);
 			this.CurrentVersion = dirs[dirs.Length - 1];
-			this.CurrentVersion = this.CurrentVersion.Substring(this.CurrentVersion.LastIndexOf('\\') + 1);
+			this.CurrentVersion = this.CurrentVersion.Substring(this.CurrentVersion.LastIndexOfAny(new[] { '\\', '/' }) + 1);
 			this.AddExcludedPath(SwivelSettings.DEFAULT_OWA_URL + this.CurrentVersion + "/");
 			return true;
 		}
