@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+using com.cydalix.pinsafe;
+
+namespace Security.Tests
+{
+    internal static class Helpers
+    {
+        /// <summary>The checkout's root, found from the test assembly's folder.</summary>
+        public static string Root
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "Security.sln"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return dir;
+            }
+        }
+
+        /// <summary>Runs a command from the root and returns its output; a failure fails the test.</summary>
+        public static string Run(string file, string args)
+        {
+            var info = new ProcessStartInfo(file, args) { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, file + " " + args + " failed: " + output);
+                return output;
+            }
+        }
+
+        public static string TempFile(string text)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var file = Path.Combine(dir, "web.config");
+            if (text != null) File.WriteAllText(file, text);
+            return file;
+        }
+    }
+
+    /// <summary>Removes what the library writes in its fixed data folder (beneath /usr under Mono).</summary>
+    public class DataFolderCleanup : IDisposable
+    {
+        public void Dispose()
+        {
+            com.cydalix.pinsafe.Debug.Initialize(false);
+            var parent = Path.GetDirectoryName(SwivelSettings.DataFolder);
+            var name = Path.GetFileName(SwivelSettings.DataFolder);
+            foreach (var entry in Directory.GetFileSystemEntries(parent, name + "*"))
+            {
+                if (Directory.Exists(entry)) Directory.Delete(entry, true);
+                else File.Delete(entry);
+            }
+        }
+    }
+
+    [CollectionDefinition("DataFolder")]
+    public class DataFolderCollection : ICollectionFixture<DataFolderCleanup>
+    {
+    }
+}
