@@ -120,11 +120,11 @@ namespace com.cydalix.pinsafe
                 string backupFile = BackupFile;
                 // A backup already dated today is never overwritten; the current log keeps growing
                 // instead.
-                if (!File.Exists(backupFile) && File.Exists(LogLocation))
+                // fileLock keeps the rename from happening while LogWriter has the file open for
+                // appending, and two checks of a re-initialised logger from both renaming it.
+                lock (fileLock)
                 {
-                    // fileLock keeps the rename from happening while LogWriter has the file open
-                    // for appending.
-                    lock (fileLock)
+                    if (!File.Exists(backupFile) && File.Exists(LogLocation))
                     {
                         File.Move(LogLocation, backupFile);
                     }
