@@ -514,7 +514,17 @@ namespace com.cydalix.pinsafe
                 ServicePointManager.ServerCertificateValidationCallback =
                     DummyCertificateValidator;
             }
-            var response = (HttpWebResponse)request.GetResponse();
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex)
+            {
+                // An unclosed error response would keep its connection from the pool.
+                ex.Response?.Close();
+                throw;
+            }
             status = response.StatusCode;
             if (status == HttpStatusCode.OK)
             {
@@ -535,8 +545,10 @@ namespace com.cydalix.pinsafe
                     }
                 }
                 contentType = response.ContentType;
+                response.Close();
                 return Image.FromStream(outStream);
             }
+            response.Close();
             contentType = "";
             return null;
         }

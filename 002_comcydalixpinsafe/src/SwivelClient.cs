@@ -884,8 +884,17 @@ namespace com.cydalix.pinsafe
             ServicePointManager.Expect100Continue = false;
             // HttpWebRequest throws WebException for most non-2xx replies. The OK checks below see
             // only what gets through.
-            HttpWebResponse response = (HttpWebResponse) WebRequest
-                .Create(requestUrl).GetResponse();
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse) WebRequest.Create(requestUrl).GetResponse();
+            }
+            catch (WebException ex)
+            {
+                // An unclosed error response would keep its connection from the pool.
+                ex.Response?.Close();
+                throw;
+            }
             status = response.StatusCode;
             
             if (status == HttpStatusCode.OK)
@@ -910,6 +919,7 @@ namespace com.cydalix.pinsafe
             {
                 contentType = "";
             }
+            response.Close();
         }
 
         private string GetPinsafeStringResponse(string requestUrl, out string contentType, out HttpStatusCode status)
@@ -992,6 +1002,7 @@ namespace com.cydalix.pinsafe
             // Only the OutlookSession cookie is returned. A missing cookie gives null with an
             // empty error.
             Cookie cookie = response.Cookies["OutlookSession"];
+            response.Close();
             return cookie?.Value;
 
         }
@@ -1147,6 +1158,7 @@ namespace com.cydalix.pinsafe
 
                 return null;
             }
+            response.Close();
 
             // Only 200 and 302 count as success. Other statuses that do not throw still fail the
             // login.
@@ -1169,8 +1181,6 @@ namespace com.cydalix.pinsafe
                 error = "OWA login failed: insufficient cookies returned";
                 return null;
             }
-
-            response.Close();
 
             return server_cookies;
         }
