@@ -8,7 +8,7 @@ using com.cydalix.pinsafe;
 namespace Security.Tests
 {
     /// <summary>The cookie jobs of both clients, which need no server.</summary>
-    [Collection("DataFolder")]
+    [Collection("Library")]
     public class CookieTests
     {
         private static PINsafeClient OldClient()

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Xunit;
 using com.cydalix.pinsafe;
 
@@ -42,9 +43,26 @@ namespace Security.Tests
         }
     }
 
-    /// <summary>Removes what the library writes in its fixed data folder (beneath /usr under Mono).</summary>
-    public class DataFolderCleanup : IDisposable
+    /// <summary>
+    /// Shared by the tests of the library: keeps tests/App.config in use, and at the end removes
+    /// what the library writes in its fixed data folder (beneath /usr under Mono).
+    /// </summary>
+    public class LibraryState : IDisposable
     {
+        /// <summary>
+        /// Under Mono, System.Web's first use (HttpUtility in the clients) makes ConfigurationManager
+        /// read the web configuration, which in the test runner's AppDomain (no entry assembly, no
+        /// web site) is machine.config alone, so the App.config's appSettings would vanish. A
+        /// console program or a web site does not have this.
+        /// </summary>
+        public LibraryState()
+        {
+            var field = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var appConfig = field.GetValue(null);
+            System.Web.HttpUtility.UrlEncode("a b");
+            field.SetValue(null, appConfig);
+        }
+
         public void Dispose()
         {
             com.cydalix.pinsafe.Debug.Initialize(false);
@@ -58,8 +76,8 @@ namespace Security.Tests
         }
     }
 
-    [CollectionDefinition("DataFolder")]
-    public class DataFolderCollection : ICollectionFixture<DataFolderCleanup>
+    [CollectionDefinition("Library")]
+    public class LibraryCollection : ICollectionFixture<LibraryState>
     {
     }
 }

@@ -13,7 +13,7 @@ namespace Security.Tests
     /// The settings jobs of both parts on a temporary web.config, as an installer or configuration
     /// tool runs them, and the running application's appSettings (tests/App.config).
     /// </summary>
-    [Collection("DataFolder")]
+    [Collection("Library")]
     public class SettingsTests
     {
         private const string SiteConfig = @"<?xml version=""1.0"" encoding=""utf-8""?>
