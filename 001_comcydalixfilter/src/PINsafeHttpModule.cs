@@ -47,8 +47,8 @@ namespace com.cydalix.filter
                 if (!EventLog.SourceExists(LOG_EVENT_SOURCE))
                 {
                     EventLog.CreateEventSource(LOG_EVENT_SOURCE, "Application");
-                    logExists = true;
                 }
+                logExists = true;
             }
             catch (Exception)
             {
