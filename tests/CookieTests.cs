@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Xunit;
 using com.cydalix.pinsafe;
 
@@ -25,7 +24,7 @@ namespace Security.Tests
             return new SwivelClient(settings);
         }
 
-        /// <summary>Swaps the last character of the username part for another one.</summary>
+        /// <summary>Replaces the character at the index with another one.</summary>
         private static string ChangeChar(string cookie, int index)
         {
             var chars = cookie.ToCharArray();
