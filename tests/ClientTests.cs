@@ -83,7 +83,8 @@ namespace Security.Tests
             Assert.True(image.Width > 1);
             image = client.GetImage(null, null, out status);
             Assert.Equal(1, image.Width);
-            Assert.Throws<WebException>(() => client.GetImage(null, "nobody", out status));
+            Assert.Equal(1, client.GetImage(null, "nobody", out status).Width);
+            Assert.Equal(404, status);
             var settings = new PINsafeSettings { ShowBlankImageForUnknownUser = true };
             Assert.Equal(1, new PINsafeClient(settings).GetImage(null, "nobody", out status).Width);
         }
@@ -96,12 +97,29 @@ namespace Security.Tests
             Assert.False(client.UserExists("alice"));
             Assert.Equal("AGENT_ERROR_BAD_SECRET", client.Error);
             Assert.Null(client.Login("alice", "", "1234", Later));
+            settings.AllowNonPINsafeUsers = true;
+            Assert.Null(client.Login("alice", "", "", Later));
 
             settings.Secret = "agent-secret";
+            Assert.NotNull(client.Login("stranger", "", "", Later));
             primary.Stop();
             Assert.False(client.UserExists("alice"));
             Assert.False(string.IsNullOrEmpty(client.Error));
-            Assert.Null(client.Login("alice", "", "1234", Later));
+            Assert.Null(client.Login("alice", "", "", Later));
+        }
+
+        [Fact]
+        public void AcceptSelfSignedLeavesTheProcessCertificateCheckAlone()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = null;
+            var old = new PINsafeClient(new PINsafeSettings { AcceptSelfSigned = true });
+            Assert.True(old.UserExists("alice"));
+            old.GetImage(null, "alice", out _);
+            var client = new SwivelClient(new SwivelSettings { AcceptSelfSigned = true });
+            Assert.True(client.UserExists(new SwivelRequest(), "alice"));
+            client.GetPinpadImageForUsername("alice", "1", out _);
+            client.InitialiseOutlookSession(Owa + "auth/logon.aspx", "test-agent", out _);
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         }
 
         [Fact]
@@ -253,6 +271,9 @@ namespace Security.Tests
             Assert.Equal("AGENT_ERROR_BAD_SECRET", request.Error);
             Assert.Null(client.Login(request, "alice", "", "1234", Later));
             Assert.Equal(0, client.Settings.ActiveServerId);
+            client.Settings.AllowNonPINsafeUsers = true;
+            Assert.Null(client.Login(request, "alice", "", "", Later));
+            Assert.True(client.CheckAuthenticationRequired(request, "alice", "192.168.0.1"));
         }
 
         [Fact]
@@ -273,6 +294,9 @@ namespace Security.Tests
             standby.Stop();
             Assert.False(client.UserExists(request, "alice"));
             Assert.False(string.IsNullOrEmpty(request.Error));
+            client.Settings.AllowNonPINsafeUsers = true;
+            Assert.Null(client.Login(request, "alice", "", "", Later));
+            Assert.True(client.CheckAuthenticationRequired(request, "alice", "192.168.0.1"));
             Assert.Equal(1, client.GetImage(request, null, "alice", out var status).Width);
             Assert.False(client.CheckServers());
         }

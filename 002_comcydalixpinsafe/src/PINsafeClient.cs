@@ -196,7 +196,8 @@ namespace com.cydalix.pinsafe
                 var userOK = true;
                 if (AllowNonPINsafeUsers)
                 {
-                    userOK = UserExists(username);
+                    // Only a user the server reports as unknown skips the login; a failed check logs in as usual.
+                    userOK = UserExists(username) || error != SwivelClient.USER_NOT_FOUND;
                 }
                 if (userOK)
                 {
@@ -366,6 +367,9 @@ namespace com.cydalix.pinsafe
             SendRequest();
             responseDoc = new XmlDocument();
             responseDoc.LoadXml(response);
+            // Error and warnings describe this reply alone, not an earlier one.
+            error = null;
+            warnings = new string[0];
             bool success;
             var resultNodes = responseDoc.GetElementsByTagName("Result");
             if (resultNodes.Count == 1 && resultNodes[0].InnerText.Equals("PASS")) {
@@ -394,15 +398,33 @@ namespace com.cydalix.pinsafe
         private void SendRequest() {
             response = "";
             var bytes = Encoding.UTF8.GetBytes(HttpUtility.UrlEncode(request) ?? "");
-            var client = new WebClient();
-			
-            if(AcceptSelfSigned) {
-                ServicePointManager.ServerCertificateValidationCallback =
-                    DummyCertificateValidator;
-            }
+            var client = new AgentWebClient(AcceptSelfSigned ? DummyCertificateValidator : (RemoteCertificateValidationCallback)null);
             var address = Address;
             var responseBytes = client.UploadData(address, bytes);
             response = Encoding.UTF8.GetString(responseBytes);
+        }
+
+        /// <summary>
+        /// WebClient whose requests alone use the given certificate check, leaving the rest of the process as it was.
+        /// </summary>
+        private class AgentWebClient : WebClient
+        {
+            private readonly RemoteCertificateValidationCallback validator;
+
+            public AgentWebClient(RemoteCertificateValidationCallback validator)
+            {
+                this.validator = validator;
+            }
+
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                var request = base.GetWebRequest(address);
+                if (validator != null && request is HttpWebRequest httpRequest)
+                {
+                    httpRequest.ServerCertificateValidationCallback = validator;
+                }
+                return request;
+            }
         }
 
         private bool DummyCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
@@ -463,7 +485,7 @@ namespace com.cydalix.pinsafe
             else
             {
                 address.Append("?sessionid=");
-                address.Append(sessionID);
+                address.Append(HttpUtility.UrlEncode(sessionID));
             }
 
             address.Append("&random=");
@@ -508,11 +530,10 @@ namespace com.cydalix.pinsafe
 
             var request = (HttpWebRequest) WebRequest.Create(requestUrl);
 
-            // Adjust so it doesn't verify the certificate against certain criteria
+            // Adjust so it doesn't verify this request's certificate against certain criteria
             if (AcceptSelfSigned)
             {
-                ServicePointManager.ServerCertificateValidationCallback =
-                    DummyCertificateValidator;
+                request.ServerCertificateValidationCallback = DummyCertificateValidator;
             }
             HttpWebResponse response;
             try
@@ -521,9 +542,9 @@ namespace com.cydalix.pinsafe
             }
             catch (WebException ex)
             {
-                // An unclosed error response would keep its connection from the pool.
-                ex.Response?.Close();
-                throw;
+                // An error status such as 404 goes on to the status check below, which closes it.
+                response = ex.Response as HttpWebResponse;
+                if (response == null) throw;
             }
             status = response.StatusCode;
             if (status == HttpStatusCode.OK)
@@ -546,6 +567,7 @@ namespace com.cydalix.pinsafe
                 }
                 contentType = response.ContentType;
                 response.Close();
+                outStream.Position = 0;
                 return Image.FromStream(outStream);
             }
             response.Close();

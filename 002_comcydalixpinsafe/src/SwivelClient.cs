@@ -27,6 +27,7 @@ namespace com.cydalix.pinsafe
         public const string PIN_CHANGE_REQUIRED = "AGENT_WARN_CHANGE_PIN";
         public const string PIN_EXPIRED = "AGENT_ERROR_PIN_EXPIRED";
         public const string PIN_NOT_CHANGED = "AGENT_ERROR_PIN_NOT_CHANGED";
+        public const string USER_NOT_FOUND = "AGENT_ERROR_NO_USER";
 
         private readonly SwivelSettings settings;
 
@@ -285,11 +286,12 @@ namespace com.cydalix.pinsafe
 
                 if (AllowNonPINsafeUsers)
                 {
-                    userExists = UserExists(request, username);
+                    userExists = UserExists(request, username) || request.Error != USER_NOT_FOUND;
                 }
 
-                // With AllowNonPINsafeUsers, a user unknown to the server is let through and still
-                // gets a cookie without any PIN check.
+                // With AllowNonPINsafeUsers, a user the server reports as unknown is let through and
+                // still gets a cookie without any PIN check. A check that failed (server down, wrong
+                // secret) goes on to the login, which fails the same way.
                 if (userExists)
                 {
                     string adjusted = AdjustUsername(username);
@@ -497,7 +499,7 @@ namespace com.cydalix.pinsafe
                 return false;
             }
             index -= 3;
-            if (!int.TryParse(cookieData.Substring(index, 3), out int userLength))
+            if (!int.TryParse(cookieData.Substring(index, 3), out int userLength) || userLength < 0)
             {
                 Debug.WriteLine("Cookie invalid");
                 return false;
@@ -613,14 +615,11 @@ namespace com.cydalix.pinsafe
 
         /// <summary>
         /// ServicePointManager settings are process-wide. Setting them here affects every other
-        /// HTTP request in the same process.
+        /// HTTP request in the same process. The certificate check is set on each request by
+        /// SwivelWebClient instead.
         /// </summary>
         private WebClient ConfigureWebClient()
         {
-            if (AcceptSelfSigned)
-            {
-                ServicePointManager.ServerCertificateValidationCallback = DummyCertificateValidator;
-            }
             ServicePointManager.SecurityProtocol = ClientTlsVersion;
             return new SwivelWebClient(this);
         }
@@ -657,7 +656,7 @@ namespace com.cydalix.pinsafe
         /// Accept certificates that are self-signed.
         /// Used for development environments with untrusted certificates.
         /// </summary>
-        private bool DummyCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        internal bool DummyCertificateValidator(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // No errors means the certificate is accepted as usual.
             if (sslPolicyErrors == SslPolicyErrors.None)
@@ -683,6 +682,20 @@ namespace com.cydalix.pinsafe
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// A request that accepts self-signed certificates when the settings say so, leaving the
+        /// rest of the process as it was.
+        /// </summary>
+        private HttpWebRequest CreateRequest(string url)
+        {
+            var request = (HttpWebRequest) WebRequest.Create(url);
+            if (AcceptSelfSigned)
+            {
+                request.ServerCertificateValidationCallback = DummyCertificateValidator;
+            }
+            return request;
         }
 
         /// <summary>
@@ -726,7 +739,7 @@ namespace com.cydalix.pinsafe
 
             StringBuilder sb = new StringBuilder(GetServletAddress(servletUrl));
             sb.Append("?sessionid=");
-            sb.Append(sessionID);
+            sb.Append(HttpUtility.UrlEncode(sessionID));
             sb.Append("&random=");
             // The random value changes the URL on each call, so an image is not served from a
             // cache.
@@ -826,16 +839,16 @@ namespace com.cydalix.pinsafe
                 if (!string.IsNullOrEmpty(sessionId))
                 {
                     sb.Append("?sessionid=");
-                    sb.Append(sessionId);
+                    sb.Append(HttpUtility.UrlEncode(sessionId));
                 }
                 else if (!string.IsNullOrEmpty(username))
                 {
                     sb.Append("?username=");
                     // A session ID takes precedence over the username when both are supplied.
-                    sb.Append(AdjustUsername(username));
+                    sb.Append(HttpUtility.UrlEncode(AdjustUsername(username)));
                 }
                 sb.Append("&padno=");
-                sb.Append(padno);
+                sb.Append(HttpUtility.UrlEncode(padno));
 
                 sb.Append("&random=");
                 sb.Append(new Random().Next());
@@ -875,10 +888,6 @@ namespace com.cydalix.pinsafe
         
         private void GetPinsafeResponse(string requestUrl, MemoryStream strm, out string contentType, out HttpStatusCode status)
         {
-            if (AcceptSelfSigned)
-            {
-                ServicePointManager.ServerCertificateValidationCallback = DummyCertificateValidator;
-            }
             ServicePointManager.SecurityProtocol = ClientTlsVersion;
             // Expect100Continue is turned off for the whole process, not just this request.
             ServicePointManager.Expect100Continue = false;
@@ -887,7 +896,7 @@ namespace com.cydalix.pinsafe
             HttpWebResponse response;
             try
             {
-                response = (HttpWebResponse) WebRequest.Create(requestUrl).GetResponse();
+                response = (HttpWebResponse) CreateRequest(requestUrl).GetResponse();
             }
             catch (WebException ex)
             {
@@ -956,7 +965,7 @@ namespace com.cydalix.pinsafe
         public string InitialiseOutlookSession(string logonPath, string userAgent, out string error)
         {
             error = "";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(logonPath);
+            HttpWebRequest request = CreateRequest(logonPath);
             request.Method = "GET";
             request.Accept = "*/*";
             request.Headers["Accept-Language"] = "en-gb";
@@ -1019,7 +1028,7 @@ namespace com.cydalix.pinsafe
             // as is. Exceptions reach the caller.
             StringBuilder sb = new StringBuilder(GetServletAddress("TCImageCall"));
             sb.Append("?sessionid=");
-            sb.Append(sessionId);
+            sb.Append(HttpUtility.UrlEncode(sessionId));
             sb.Append("&random=");
             sb.Append(new Random().Next());
 
@@ -1040,7 +1049,7 @@ namespace com.cydalix.pinsafe
         {
             StringBuilder sb = new StringBuilder(GetServletAddress("GETOtc"));
             sb.Append("?sessionid=");
-            sb.Append(sessionId);
+            sb.Append(HttpUtility.UrlEncode(sessionId));
             sb.Append("&random=");
             sb.Append(new Random().Next());
 
@@ -1070,10 +1079,6 @@ namespace com.cydalix.pinsafe
         {
             error = "";
 
-            if (AcceptSelfSigned)
-            {
-                ServicePointManager.ServerCertificateValidationCallback = DummyCertificateValidator;
-            }
             ServicePointManager.Expect100Continue = false;
 
             StringBuilder postString = new StringBuilder();
@@ -1091,7 +1096,7 @@ namespace com.cydalix.pinsafe
             postString.Append(HttpUtility.UrlEncode(password));
             postString.Append("&isUtf8=1");
 
-            HttpWebRequest request = (HttpWebRequest) WebRequest.Create(authPath);
+            HttpWebRequest request = CreateRequest(authPath);
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
             request.UserAgent = userAgent;
@@ -1250,13 +1255,15 @@ namespace com.cydalix.pinsafe
 
             if (settings.EnableMultipleUsernames)
             {
-                // An unknown user, or a lookup failure, means no authentication is required.
-                if(string.IsNullOrEmpty(UserExistsByAttribute(request, username, settings.UserAttributes)))
+                // An unknown user means no authentication is required; a lookup failure still
+                // requires it.
+                if(string.IsNullOrEmpty(UserExistsByAttribute(request, username, settings.UserAttributes))
+                   && (request.Error == null || request.Error == USER_NOT_FOUND))
                 {
                     return false;
                 }
             }
-            else if (!UserExists(request, username))
+            else if (!UserExists(request, username) && request.Error == USER_NOT_FOUND)
             {
                 return false;
             }

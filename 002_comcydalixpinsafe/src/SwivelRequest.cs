@@ -87,6 +87,9 @@ namespace com.cydalix.pinsafe
             // A null resolver stops external entities and DTDs in the reply from being fetched.
             responseDoc.XmlResolver = null;
             responseDoc.LoadXml(Response);
+            // Error and Warnings describe this reply alone, not an earlier one.
+            Error = null;
+            Warnings = new string[0];
             var resultNode = responseDoc.GetElementsByTagName("Result");
             // A pass needs exactly one Result element whose text is exactly "PASS". Warnings are
             // only read on a pass.
@@ -107,8 +110,6 @@ namespace com.cydalix.pinsafe
                 {
                     Error = errorNode[0].InnerText;
                 }
-                // Error is never cleared here, so a value left over from an earlier parse on this
-                // object is kept.
                 if (string.IsNullOrEmpty(Error))
                 {
                     if (resultNode.Count == 0)

@@ -3,7 +3,8 @@ using System.Net;
 namespace com.cydalix.pinsafe
 {
     /// <summary>
-    /// WebClient that takes its proxy, extra headers and timeouts from the SwivelClient settings.
+    /// WebClient that takes its proxy, extra headers, timeouts and certificate check from the
+    /// SwivelClient settings.
     /// </summary>
     internal class SwivelWebClient : WebClient
     {
@@ -51,6 +52,10 @@ namespace com.cydalix.pinsafe
             int timeout = client.ConnectionTimeoutMilliseconds > 0 ? client.ConnectionTimeoutMilliseconds : 10000;
             request.Timeout = timeout;
             ((HttpWebRequest)request).ReadWriteTimeout = timeout;
+            if (client.Settings.AcceptSelfSigned)
+            {
+                ((HttpWebRequest)request).ServerCertificateValidationCallback = client.DummyCertificateValidator;
+            }
             return request;
         }
     }
