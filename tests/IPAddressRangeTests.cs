@@ -32,6 +32,7 @@ namespace Security.Tests
         [InlineData("")]
         [InlineData("not-an-address")]
         [InlineData("10.0.0.1/abc")]
+        [InlineData("10.0.0.1/-1")]
         [InlineData("10.0.0.1/ffff::")]
         [InlineData("10.0.0.1-10.0.0.9")]
         public void InvalidTextGivesAnInvalidRangeThatMatchesNothing(string range)

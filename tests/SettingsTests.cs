@@ -148,6 +148,10 @@ namespace Security.Tests
             settings.RemoveSettings(missing);
             Assert.False(File.Exists(missing));
 
+            var noAppSettings = new PINsafeSettings(false);
+            Assert.True(noAppSettings.LoadSettings(Helpers.TempFile("<configuration />")));
+            Assert.Equal("pinsafe", noAppSettings.Context);
+
             var broken = Helpers.TempFile("<configuration><appSettings>");
             Assert.False(new PINsafeSettings(false).LoadSettings(broken));
             Assert.False(OldSettings().SaveSettings(broken));
@@ -158,10 +162,12 @@ namespace Security.Tests
         {
             var file = Helpers.TempFile(SiteConfig);
             Assert.True(OldSettings().SaveSettings(file));
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<!--End of PINsafe settings-->", "<!--End of PINsafe settings--><add key=\"Later\" value=\"kept\" />"));
             new PINsafeSettings(false).RemoveSettings(file);
             var text = File.ReadAllText(file);
             Assert.DoesNotContain("PINsafe", text);
             Assert.Contains("<add key=\"Other\" value=\"kept\" />", text);
+            Assert.Contains("<add key=\"Later\" value=\"kept\" />", text);
             Assert.Contains("OtherModule", text);
             Assert.Contains("PINsafeServer", File.ReadAllText(file + ".bak"));
         }
@@ -175,6 +181,7 @@ namespace Security.Tests
 <add key=""PINsafeLogonPath"" value=""/file/logon.aspx"" />
 <add key=""PINsafeLogoffPath"" value=""/file/logoff.aspx"" />
 <add key=""PINsafeIdleTimeSecs"" value=""60"" />
+<add key=""PINsafeCookieSecretChangeInterval"" value=""26"" />
 </appSettings></configuration>");
             try
             {
@@ -190,6 +197,8 @@ namespace Security.Tests
                 Assert.Null(settings.GetServer(2));
                 Assert.Single(settings.ExcludedIPs);
                 Assert.Equal(TimeSpan.FromSeconds(5), settings.ConnectionTimeout);
+                Assert.Equal(TimeSpan.FromHours(26), settings.CookieSecretChangeInterval);
+                Assert.Equal(SecurityProtocolType.Tls12, settings.ClientTlsVersion);
             }
             finally
             {
@@ -295,10 +304,12 @@ namespace Security.Tests
                 Assert.Contains("key=\"PINsafeServer\"", text);
                 Assert.Contains("OtherModule", text);
 
+                File.WriteAllText(file, text.Replace("<!--End of PINsafe settings-->", "<!--End of PINsafe settings--><add key=\"Later\" value=\"kept\" />"));
                 settings.RemoveSettings(file);
                 text = File.ReadAllText(file);
                 Assert.DoesNotContain("PINsafe", text);
                 Assert.Contains("<add key=\"Other\" value=\"kept\" />", text);
+                Assert.Contains("<add key=\"Later\" value=\"kept\" />", text);
                 Assert.Contains("OtherModule", text);
                 Assert.Contains("key=\"PINsafeServer\"", File.ReadAllText(file + ".bak"));
             }

@@ -189,11 +189,12 @@ namespace com.cydalix.pinsafe
         }
 
         /// <summary>
-        /// Only the write timer is disposed; rolloverTimer keeps running.
+        /// Stops the write timer and the rollover timer.
         /// </summary>
         public void Dispose()
         {
             timer.Dispose();
+            rolloverTimer.Dispose();
         }
 
         private class LogWriter

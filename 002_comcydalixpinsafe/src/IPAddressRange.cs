@@ -64,7 +64,7 @@ namespace com.cydalix.pinsafe
                 {
                     // CIDR notation
                     int parsedMask;
-                    if (!int.TryParse(parts[1], out parsedMask))
+                    if (!int.TryParse(parts[1], out parsedMask) || parsedMask < 0)
                     {
                         IsValid = false;
                         return;

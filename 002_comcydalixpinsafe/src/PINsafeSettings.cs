@@ -464,7 +464,8 @@ namespace com.cydalix.pinsafe
 					if (root != null)
 					{
 						XmlElement appSettings = root["appSettings"];
-						Dictionary<string, string> settings = ReadSettings(appSettings);
+						// Without appSettings every value takes its default.
+						Dictionary<string, string> settings = appSettings != null ? ReadSettings(appSettings) : new Dictionary<string, string>();
 						Server = GetSetting(settings, PINSAFE_SERVER);
 						ssl = GetBoolSetting(settings, PINSAFE_SSL, false);
 						// The port default uses the ssl value read on the previous line.
@@ -823,7 +824,9 @@ namespace com.cydalix.pinsafe
                     var child = appSettings.FirstChild;
                     while (child != null)
                     {
-                        if (child is XmlComment && child.InnerText.ToLower().Contains(PINSAFE_START_COMMENT.ToLower()))
+                        // The end comment holds the start text too, so it must not count as a start.
+                        if (child is XmlComment && child.InnerText.ToLower().Contains(PINSAFE_START_COMMENT.ToLower())
+                            && !child.InnerText.ToLower().Contains(PINSAFE_END_COMMENT.ToLower()))
                         {
                             started = true;
                             var removed = child;

@@ -448,9 +448,9 @@ namespace com.cydalix.pinsafe {
 			this.UsePush = this.GetBoolSettingFromConfig(SwivelSettings.USE_PUSH, this.UsePush);
 			this.CheckPassword = this.GetBoolSettingFromConfig(SwivelSettings.CHECK_PASSWORD, this.CheckPassword);
 			this.RedirectChangePin = this.GetBoolSettingFromConfig(SwivelSettings.CHANGE_PIN_REDIRECT, this.RedirectChangePin);
-			// The fallback is the Hours component of the current interval, and UpdateSecret then
-			// rotates the shared secret if the resulting interval has already passed.
-			var changeIntervalHours = this.GetIntSettingFromConfig(SwivelSettings.PINSAFE_COOKIE_SECRET_CHANGE_INTERVAL, (int)this.CookieSecretChangeInterval.Hours);
+			// The fallback is the current interval in whole hours, and UpdateSecret then rotates
+			// the shared secret if the resulting interval has already passed.
+			var changeIntervalHours = this.GetIntSettingFromConfig(SwivelSettings.PINSAFE_COOKIE_SECRET_CHANGE_INTERVAL, (int)this.CookieSecretChangeInterval.TotalHours);
 			this.CookieSecretChangeInterval = TimeSpan.FromHours(changeIntervalHours);
 			this.UpdateSecret();
 			this.TargetServer = this.GetSettingFromConfig(SwivelSettings.PINSAFE_TARGET_SERVER, this.TargetServer);
@@ -505,9 +505,9 @@ namespace com.cydalix.pinsafe {
 
 			// The value is a '|'-separated list of SecurityProtocolType names or numbers, parsed
 			// case-insensitively and ORed together starting from SystemDefault (0), so
-			// "tls11|TLS12" gives Tls11|Tls12. A name that fails to parse sets Ssl3|Tls, and later
-			// names are ORed onto that, so "bad|Tls12" gives Ssl3|Tls|Tls12. A list that ORs to
-			// nothing, such as "SystemDefault", also ends as Ssl3|Tls. An empty or missing key
+			// "tls11|TLS12" gives Tls11|Tls12. A name that fails to parse sets Tls12, and later
+			// names are ORed onto that, so "bad|Tls11" gives Tls11|Tls12. A list that ORs to
+			// nothing, such as "SystemDefault", also ends as Tls12. An empty or missing key
 			// keeps the earlier value.
 			var tlsString = ConfigurationManager.AppSettings[SwivelSettings.PINSAFE_CLIENT_TLS_VERSION];
 			if (!string.IsNullOrEmpty(tlsString)) {
@@ -518,12 +518,12 @@ namespace com.cydalix.pinsafe {
 						var protocol = (SecurityProtocolType)Enum.Parse(typeof(SecurityProtocolType), protocolString, true);
 						this.ClientTlsVersion |= protocol;
 					} catch(ArgumentException) {
-						this.ClientTlsVersion = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+						this.ClientTlsVersion = SecurityProtocolType.Tls12;
 					}
 				}
 
 				if(this.ClientTlsVersion == SecurityProtocolType.SystemDefault) {
-					this.ClientTlsVersion = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+					this.ClientTlsVersion = SecurityProtocolType.Tls12;
 				}
 			}
 
@@ -1575,7 +1575,9 @@ namespace com.cydalix.pinsafe {
 					// comment are kept.
 					var childNode = settingsElem.FirstChild;
 					while (childNode != null) {
-						if (childNode is XmlComment && childNode.InnerText.ToLower().Contains(SwivelSettings.PINSAFE_START_COMMENT.ToLower())) {
+						// The end comment holds the start text too, so it must not count as a start.
+						if (childNode is XmlComment && childNode.InnerText.ToLower().Contains(SwivelSettings.PINSAFE_START_COMMENT.ToLower())
+							&& !childNode.InnerText.ToLower().Contains(SwivelSettings.PINSAFE_END_COMMENT.ToLower())) {
 							inPinSafe = true;
 							var node = childNode;
 							childNode = node.NextSibling;
