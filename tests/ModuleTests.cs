@@ -70,7 +70,7 @@ namespace Security.Tests
         private class Reply
         {
             public int Status;
-            public string Location, Cookie, Body;
+            public string Location, Cookie, Body, SetCookie;
         }
 
         private static Reply Send(string url, string cookie = null, string form = null)
@@ -95,7 +95,8 @@ namespace Security.Tests
                     Status = (int)response.StatusCode,
                     Location = response.Headers["Location"],
                     Cookie = setCookie.Success ? setCookie.Groups[1].Value : null,
-                    Body = reader.ReadToEnd()
+                    Body = reader.ReadToEnd(),
+                    SetCookie = response.Headers["Set-Cookie"]
                 };
             }
         }
@@ -166,6 +167,10 @@ namespace Security.Tests
             var client = new PINsafeClient(new PINsafeSettings(false) { CookieSecret = CookieSecret });
             Assert.True(client.CookieValid(reply.Cookie));
             Assert.True(string.CompareOrdinal(reply.Cookie.Substring(32, 10), SiteCookie(250).Substring(32, 10)) > 0);
+            // It replaces the login cookie: the same domain and path, and an expiry.
+            Assert.Contains("domain=127.0.0.1", reply.SetCookie);
+            Assert.Contains("path=/", reply.SetCookie);
+            Assert.Contains("expires=", reply.SetCookie);
         }
 
         [Fact]

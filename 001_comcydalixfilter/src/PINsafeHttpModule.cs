@@ -38,6 +38,11 @@ namespace com.cydalix.filter
         private const string TEXT_LOG_PATH = @"C:\Users\Public\Documents\PINsafe_Filter.log";
 
         /// <summary>
+        /// Lets one request at a time write the text log.
+        /// </summary>
+        private static readonly object textLogLock = new object();
+
+        /// <summary>
         /// Create the event source if needed.
         /// </summary>
         private static void InitLogger()
@@ -84,9 +89,12 @@ namespace com.cydalix.filter
                 return;
             }
 
-            using (var stream = new StreamWriter(TEXT_LOG_PATH, true))
+            lock (textLogLock)
             {
-                stream.WriteLine(String.Format("{0:s} - {1}", DateTime.Now, String.Format(message, args)));
+                using (var stream = new StreamWriter(TEXT_LOG_PATH, true))
+                {
+                    stream.WriteLine(String.Format("{0:s} - {1}", DateTime.Now, String.Format(message, args)));
+                }
             }
         }
         /// <summary>
@@ -155,9 +163,11 @@ namespace com.cydalix.filter
                     var newCookieValue = client.UpdateCookie(cookie.Value);
                     if (newCookieValue != null)
                     {
-                        var authDomain = cookie.Domain;
+                        // A request cookie carries no domain or expiry, so both come from the settings, as at login.
+                        var authDomain = settings.AuthenticationDomain;
                         cookie = new HttpCookie(COOKIE_NAME, newCookieValue)
                         {
+                            Expires = DateTime.Now.AddSeconds(settings.IdleTimeSecs),
                             Path = "/",
                             Domain = authDomain
                         };
