@@ -164,12 +164,11 @@ namespace com.cydalix.filter
                     if (newCookieValue != null)
                     {
                         // A request cookie carries no domain or expiry, so both come from the settings, as at login.
-                        var authDomain = settings.AuthenticationDomain;
                         cookie = new HttpCookie(COOKIE_NAME, newCookieValue)
                         {
                             Expires = DateTime.Now.AddSeconds(settings.IdleTimeSecs),
                             Path = "/",
-                            Domain = authDomain
+                            Domain = settings.AuthenticationDomain
                         };
                         context.Response.Cookies.Add(cookie);
                     }

@@ -139,8 +139,7 @@ namespace com.cydalix.pinsafe
                 xmlWriter.WriteEndElement(); //SASRequest
                 xmlWriter.Close();
                 request = output.ToString();
-                var result = DoRequest();
-                return result;
+                return DoRequest();
             }
             catch (Exception e) {
                 error = e.Message;
@@ -399,8 +398,7 @@ namespace com.cydalix.pinsafe
             response = "";
             var bytes = Encoding.UTF8.GetBytes(HttpUtility.UrlEncode(request) ?? "");
             var client = new AgentWebClient(AcceptSelfSigned ? DummyCertificateValidator : (RemoteCertificateValidationCallback)null);
-            var address = Address;
-            var responseBytes = client.UploadData(address, bytes);
+            var responseBytes = client.UploadData(Address, bytes);
             response = Encoding.UTF8.GetString(responseBytes);
         }
 
