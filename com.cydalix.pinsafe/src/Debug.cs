@@ -93,10 +93,10 @@ namespace com.cydalix.pinsafe
             }
             LogLocation = location;
 
-            var gsLogFileDir = Path.GetDirectoryName(location);
-            if (gsLogFileDir != null)
+            var logFileDir = Path.GetDirectoryName(location);
+            if (logFileDir != null)
             {
-                Directory.CreateDirectory(gsLogFileDir);
+                Directory.CreateDirectory(logFileDir);
             }
             verbose = extra;
             // The timers of an earlier initialisation would go on writing to the old location.

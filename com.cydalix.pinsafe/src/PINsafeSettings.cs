@@ -719,12 +719,12 @@ namespace com.cydalix.pinsafe
 				WriteSettings(configDoc, appSettings, settings);
 				// Any old backup is deleted first because File.Move throws when the destination
 				// already exists.
-				string newFile = location + ".bak";
-				if (File.Exists(newFile))
+				string backupFile = location + ".bak";
+				if (File.Exists(backupFile))
 				{
-					File.Delete(newFile);
+					File.Delete(backupFile);
 				}
-				File.Move(location, newFile);
+				File.Move(location, backupFile);
 				// The original now exists only as the .bak copy. If writing fails, false is
 				// returned and that copy still holds the previous contents.
 				StreamWriter outFile = new StreamWriter(location);
@@ -853,12 +853,12 @@ namespace com.cydalix.pinsafe
                     }
                 }
                 // The backup rule is the same as in SaveSettings: an existing .bak is replaced.
-                var newFile = configFile + ".bak";
-				if (File.Exists(newFile))
+                var backupFile = configFile + ".bak";
+				if (File.Exists(backupFile))
 				{
-					File.Delete(newFile);
+					File.Delete(backupFile);
 				}
-				File.Move(configFile, newFile);
+				File.Move(configFile, backupFile);
                 StreamWriter outFile = new StreamWriter(configFile);
                 try
                 {

@@ -161,8 +161,8 @@ namespace com.cydalix.pinsafe
             {
                 // Each attempt sends its own request on the same SwivelRequest, so after the loop
                 // the request holds only the last response or error.
-                var p_username = GetUsernameByAttribute(request, attr, username);
-                if (!string.IsNullOrEmpty(p_username))
+                var foundUsername = GetUsernameByAttribute(request, attr, username);
+                if (!string.IsNullOrEmpty(foundUsername))
                 {
                     return attr;
                 }
@@ -1178,16 +1178,16 @@ namespace com.cydalix.pinsafe
                 destination = response.Headers[HttpResponseHeader.Location];
             }
             
-            CookieCollection server_cookies = response.Cookies;
+            CookieCollection serverCookies = response.Cookies;
             // Fewer than two cookies is treated as a failed logon, even when the status was OK or
             // Found.
-            if (server_cookies == null || server_cookies.Count < 2)
+            if (serverCookies == null || serverCookies.Count < 2)
             {
                 error = "OWA login failed: insufficient cookies returned";
                 return null;
             }
 
-            return server_cookies;
+            return serverCookies;
         }
 
         /// <summary>
@@ -1220,14 +1220,14 @@ namespace com.cydalix.pinsafe
                 return username;
             }
 
-            int index1 = username.IndexOf('@');
+            int suffixIndex = username.IndexOf('@');
             // An "@" at position 0, or none at all, leaves the name unchanged.
-            if (index1 <= 0)
+            if (suffixIndex <= 0)
             {
                 return username;
             }
 
-            return username.Substring(0, index1);
+            return username.Substring(0, suffixIndex);
         }
 
         /// <summary>

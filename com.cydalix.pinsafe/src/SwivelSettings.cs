@@ -181,7 +181,7 @@ namespace com.cydalix.pinsafe {
 		/// Index 0 is the unsuffixed server, and index i holds the keys with suffix i+1, so index 1
 		/// is read from and written to keys ending in 2. Every load clears and rebuilds the list.
 		/// </summary>
-		private readonly List<ServerSettings> altServers;
+		private readonly List<ServerSettings> servers;
 
 		/// <summary>
 		/// With autoLoad false the server list stays empty, so the properties that forward to
@@ -189,7 +189,7 @@ namespace com.cydalix.pinsafe {
 		/// WebHeaders is created here once and afterwards is only cleared or refilled.
 		/// </summary>
 		public SwivelSettings(bool autoLoad) {
-			this.altServers = new List<ServerSettings>();
+			this.servers = new List<ServerSettings>();
 			this.WebHeaders = new Dictionary<string, string>();
 			if (autoLoad) {
 				this.LoadSettings();
@@ -210,7 +210,7 @@ namespace com.cydalix.pinsafe {
 			set => this.ActiveServer.Server = value;
 		}
 
-		public int ServerCount => this.altServers.Count;
+		public int ServerCount => this.servers.Count;
 
 		/// <summary>
 		/// Returns null rather than throwing for an index outside 0 to ServerCount-1.
@@ -219,14 +219,14 @@ namespace com.cydalix.pinsafe {
 			if (idx < 0 || idx >= this.ServerCount) {
 				return null;
 			}
-			return this.altServers[idx];
+			return this.servers[idx];
 		}
 
 		/// <summary>
 		/// Exposes the live list, so adding or removing entries through it changes what
 		/// SaveSettings writes.
 		/// </summary>
-		public List<ServerSettings> Servers => this.altServers;
+		public List<ServerSettings> Servers => this.servers;
 
 		public int Port {
 
@@ -260,7 +260,7 @@ namespace com.cydalix.pinsafe {
 		/// Indexes the list directly, so an ActiveServerId outside it makes every forwarding
 		/// property throw ArgumentOutOfRangeException.
 		/// </summary>
-		public ServerSettings ActiveServer => this.altServers[this.ActiveServerId];
+		public ServerSettings ActiveServer => this.servers[this.ActiveServerId];
 
 		public int ActiveServerId { get; set; }
 
@@ -419,21 +419,21 @@ namespace com.cydalix.pinsafe {
 			// The server list built from the file is discarded and rebuilt from app settings. The
 			// unsuffixed server is added even when its load reports false, so the list is never
 			// empty afterwards.
-			this.altServers.Clear();
+			this.servers.Clear();
 
-			var settings = new ServerSettings(this);
-			settings.LoadSettings("");
-			this.altServers.Add(settings);
+			var server = new ServerSettings(this);
+			server.LoadSettings("");
+			this.servers.Add(server);
 
 			// Alternate servers use suffixes 2, 3 and so on, and the scan stops at the first
 			// suffix whose load fails. With servers 2 and 4 but no 3, server 4 is never read.
 			var altIndex = 2;
-			settings = new ServerSettings(this);
-			while (settings.LoadSettings(altIndex.ToString(CultureInfo.InvariantCulture))) {
-				this.altServers.Add(settings);
+			server = new ServerSettings(this);
+			while (server.LoadSettings(altIndex.ToString(CultureInfo.InvariantCulture))) {
+				this.servers.Add(server);
 
 				altIndex++;
-				settings = new ServerSettings(this);
+				server = new ServerSettings(this);
 			}
 
 			this.ActiveServerId = 0;
@@ -623,8 +623,7 @@ namespace com.cydalix.pinsafe {
 			// key or value attribute reads as an empty string, and a repeated key makes
 			// ToDictionary throw ArgumentException.
 			var settings = parent.GetElementsByTagName("add").Cast<XmlElement>();
-			var ret = settings.ToDictionary(elem => elem.GetAttribute("key"), elem => elem.GetAttribute("value"));
-			return ret;
+			return settings.ToDictionary(elem => elem.GetAttribute("key"), elem => elem.GetAttribute("value"));
 		}
 		
 		// these methods used to read from dictionary
@@ -690,31 +689,31 @@ namespace com.cydalix.pinsafe {
 								// The target-server key marks a file as holding filter settings;
 								// without it the file is ignored and defaults apply.
 								if (settings.ContainsKey(SwivelSettings.PINSAFE_TARGET_SERVER)) {
-									this.altServers.Clear();
+									this.servers.Clear();
 
-									var settings2 = new ServerSettings(this);
-									settings2.LoadSettings(settings, "");
-									this.altServers.Add(settings2);
+									var server = new ServerSettings(this);
+									server.LoadSettings(settings, "");
+									this.servers.Add(server);
 									// This exit skips SetDefaults and leaves the partly loaded
 									// server in the list. The parameterless LoadSettings applies
 									// defaults when it gets false.
-									if (string.IsNullOrEmpty(settings2.Server)) {
+									if (string.IsNullOrEmpty(server.Server)) {
 										Debug.WriteLine("Empty Sentry Server found - settings invalid");
 										return false;
 									}
 
-									Debug.WriteLine("Loaded default Sentry server: " + settings2.Server);
+									Debug.WriteLine("Loaded default Sentry server: " + server.Server);
 
 									// The same suffix scan as the app-settings load: 2, 3 and so
 									// on until the first server that fails to load.
 									var altIndex = 2;
-									settings2 = new ServerSettings(this);
-									while (settings2.LoadSettings(settings, altIndex.ToString(CultureInfo.InvariantCulture))) {
-										Debug.WriteLine($"Loaded Sentry server {altIndex}: {settings2.Server}");
-										this.altServers.Add(settings2);
+									server = new ServerSettings(this);
+									while (server.LoadSettings(settings, altIndex.ToString(CultureInfo.InvariantCulture))) {
+										Debug.WriteLine($"Loaded Sentry server {altIndex}: {server.Server}");
+										this.servers.Add(server);
 
 										altIndex++;
-										settings2 = new ServerSettings(this);
+										server = new ServerSettings(this);
 									}
 
 									this.ActiveServerId = 0;
@@ -839,7 +838,7 @@ namespace com.cydalix.pinsafe {
 
 									// The connection timeout defaults to 10 seconds.
 									var timeoutSecs = SwivelSettings.GetIntSetting(settings, SwivelSettings.TIMEOUT, 10);
-									this.ConnectionTimeout = TimeSpan.FromSeconds((double)timeoutSecs);
+									this.ConnectionTimeout = TimeSpan.FromSeconds(timeoutSecs);
 
 
 									Debug.WriteDebug("Successfully loaded settings from " + location + ". Server is " + this.Server);
@@ -885,19 +884,19 @@ namespace com.cydalix.pinsafe {
 								var settings = SwivelSettings.ReadSettings(settingsNode);
 
 								if (settings.ContainsKey(SwivelSettings.PINSAFE_TARGET_SERVER)) {
-									this.altServers.Clear();
+									this.servers.Clear();
 
-									var settings2 = new ServerSettings(this);
-									settings2.LoadSettings(settings, "");
-									this.altServers.Add(settings2);
+									var server = new ServerSettings(this);
+									server.LoadSettings(settings, "");
+									this.servers.Add(server);
 
 									var altIndex = 2;
-									settings2 = new ServerSettings(this);
-									while (settings2.LoadSettings(settings, altIndex.ToString(CultureInfo.InvariantCulture))) {
-										this.altServers.Add(settings2);
+									server = new ServerSettings(this);
+									while (server.LoadSettings(settings, altIndex.ToString(CultureInfo.InvariantCulture))) {
+										this.servers.Add(server);
 
 										altIndex++;
-										settings2 = new ServerSettings(this);
+										server = new ServerSettings(this);
 									}
 
 									this.ActiveServerId = 0;
@@ -958,11 +957,11 @@ namespace com.cydalix.pinsafe {
 									var verbose = SwivelSettings.GetBoolSetting(settings, SwivelSettings.PINSAFE_DEBUG_VERBOSE, Debug.Verbose);
 									// With logging on and no location in either the file or the
 									// logger, the default log file is used.
-									var location2 = SwivelSettings.GetSetting(settings, SwivelSettings.PINSAFE_DEBUG_LOCATION, Debug.Location);
-									if (debug && string.IsNullOrEmpty(location2))
-										location2 = Debug.GetDefaultLogFile();
+									var debugLocation = SwivelSettings.GetSetting(settings, SwivelSettings.PINSAFE_DEBUG_LOCATION, Debug.Location);
+									if (debug && string.IsNullOrEmpty(debugLocation))
+										debugLocation = Debug.GetDefaultLogFile();
 
-									Debug.Initialize(debug, verbose, location2);
+									Debug.Initialize(debug, verbose, debugLocation);
 
 									this.EnableMultipleUsernames = SwivelSettings.GetBoolSetting(settings, SwivelSettings.PINSAFE_MULTI_USERNAME, this.EnableMultipleUsernames);
 
@@ -1223,7 +1222,7 @@ namespace com.cydalix.pinsafe {
 				Debug.WriteLine("Assembly name = \"" + assembly.GetName().Name + "\", full name = \"" + assembly.FullName + "\"");
 
 				var initialAssembly = assembly.GetName().Name;
-				var newAssembly = "com.cydalix.owafilter.PINsafeOWAFilter, " + assembly.FullName.Replace(initialAssembly, SwivelSettings.PINSAFE_MODULE_NAME);
+				var newAssembly = SwivelSettings.PINSAFE_MODULE_TYPE + ", " + assembly.FullName.Replace(initialAssembly, SwivelSettings.PINSAFE_MODULE_NAME);
 
 				// if there was no module, create one
 				if (module == null) {
@@ -1265,9 +1264,9 @@ namespace com.cydalix.pinsafe {
 				// server then writes its own keys: the first with no suffix, and list index i-1
 				// with suffix i, matching the load scan.
 				var settings = SwivelSettings.ReadSettings(settingsNode);
-				this.altServers[0].SaveSettings(settings, "");
-				for (var i=2; i<=this.altServers.Count; i++) {
-					this.altServers[i-1].SaveSettings(settings, i.ToString(CultureInfo.InvariantCulture));
+				this.servers[0].SaveSettings(settings, "");
+				for (var i=2; i<=this.servers.Count; i++) {
+					this.servers[i-1].SaveSettings(settings, i.ToString(CultureInfo.InvariantCulture));
 				}
 
 				settings[SwivelSettings.PINSAFE_PASSWORD] = this.ShowPassword.ToString(CultureInfo.InvariantCulture);
@@ -1379,8 +1378,8 @@ namespace com.cydalix.pinsafe {
 		/// location.
 		/// </summary>
 		public void SetDefaults() {
-			this.altServers.Clear();
-			this.altServers.Add(new ServerSettings(this));
+			this.servers.Clear();
+			this.servers.Add(new ServerSettings(this));
 			this.ActiveServerId = 0;
 			this.Server = "";
 			this.Port = 8080;
@@ -1479,7 +1478,7 @@ namespace com.cydalix.pinsafe {
 			if (newIP == null || !newIP.IsValid) return;
 
 			var oldIPs = this.ExcludedIPs;
-			if (oldIPs != null && oldIPs.Any(oldPath => IPAddressRange.Equals(oldPath, newIP))) {
+			if (oldIPs != null && oldIPs.Any(oldIP => IPAddressRange.Equals(oldIP, newIP))) {
 				return;
 			}
 
@@ -1689,7 +1688,7 @@ namespace com.cydalix.pinsafe {
 		/// follows. D2 keeps the length at two digits for lengths up to 99, which DecacheSecret
 		/// relies on.
 		/// </summary>
-		private string EncryptedCookieSecret {
+		private string EncodedCookieSecret {
 			get {
 				var secretString = $"{SwivelSettings.CookieSecret.Length:D2}{SwivelSettings.CookieSecret}{SwivelSettings.CookieLastChanged:yyyyMMddHHmm}{SwivelSettings.LastCookieSecret}";
 				return Convert.ToBase64String(Encoding.UTF8.GetBytes(secretString));
@@ -1704,7 +1703,7 @@ namespace com.cydalix.pinsafe {
 		/// </summary>
 		private void CacheSecret() {
 			using (var writer = new StreamWriter(this.CacheFile)) {
-				writer.WriteLine(this.EncryptedCookieSecret);
+				writer.WriteLine(this.EncodedCookieSecret);
 			}
 		}
 
